@@ -31,6 +31,10 @@ public class MiracleDownManager : MonoBehaviour
 
     public static string initversion = "1.0.2";
 
+    public static string staticHost = "https://static.game-cdn.example/";
+    public static string static2Host = "https://static2.game-cdn.example/";
+    public static string centerHost = "https://center.game-cdn.example:8443/";
+
     private GameObject m_SliderParent;
 
     private UISlider m_Slider;
@@ -2436,7 +2440,7 @@ public class MiracleDownManager : MonoBehaviour
     {
         get
         {
-            return "https://static.game-cdn.example/" + RuntimePlat + "/";
+            return staticHost + RuntimePlat + "/";
         }
     }
 
@@ -2444,7 +2448,7 @@ public class MiracleDownManager : MonoBehaviour
     {
         get
         {
-            return "https://static2.game-cdn.example/" + RuntimePlat + "/";
+            return static2Host + RuntimePlat + "/";
         }
     }
 
@@ -2452,7 +2456,7 @@ public class MiracleDownManager : MonoBehaviour
     {
         get
         {
-            return "https://static.game-cdn.example/" + RuntimePlat + "/";
+            return staticHost + RuntimePlat + "/";
         }
     }
 
@@ -2460,7 +2464,7 @@ public class MiracleDownManager : MonoBehaviour
     {
         get
         {
-            return "https://center.game-cdn.example:8443/android/version/version.txt";
+            return centerHost + "android/version/version.txt";
         }
     }
 
@@ -2468,7 +2472,7 @@ public class MiracleDownManager : MonoBehaviour
     {
         get
         {
-            return "https://center.game-cdn.example:8443/android/version/versionTestDownLoad.txt";
+            return centerHost + "android/version/versionTestDownLoad.txt";
         }
     }
 
@@ -2476,7 +2480,7 @@ public class MiracleDownManager : MonoBehaviour
     {
         get
         {
-            return "https://center.game-cdn.example:8443/android/version/version.txt";
+            return centerHost + "android/version/version.txt";
         }
     }
 
@@ -2484,7 +2488,7 @@ public class MiracleDownManager : MonoBehaviour
     {
         get
         {
-            return "https://center.game-cdn.example:8443/android/version/versionTestDownLoad.txt";
+            return centerHost + "android/version/versionTestDownLoad.txt";
         }
     }
 
@@ -2492,7 +2496,7 @@ public class MiracleDownManager : MonoBehaviour
     {
         get
         {
-            return "https://center.game-cdn.example:8443/android/version/version.txt";
+            return centerHost + "android/version/version.txt";
         }
     }
 
@@ -2500,7 +2504,7 @@ public class MiracleDownManager : MonoBehaviour
     {
         get
         {
-            return "https://center.game-cdn.example:8443/android/version/versionTestDownLoad.txt";
+            return centerHost + "android/version/versionTestDownLoad.txt";
         }
     }
 
