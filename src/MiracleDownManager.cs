@@ -272,6 +272,8 @@ public class MiracleDownManager : MonoBehaviour
         UIEventListener.Get(m_Btn).onClick = ClickDownCdnFile;
         UIEventListener.Get(m_ErrorTipsOkBtn).onClick = ClickQuitGame;
         UIEventListener.Get(m_ErrorReTryBtn).onClick = ClickRetryGame;
+        UIEventListener.Get(m_DownNewVersionTipOKBtn).onClick = OnOKDownNewVersion;
+        UIEventListener.Get(m_DownNewVersionTipCancelBtn).onClick = OnCancelDownNewVersion;
         StartDownConfig();
 	}
 
@@ -983,6 +985,7 @@ public class MiracleDownManager : MonoBehaviour
             foreach (var str in m_wwwIsErrorDict.Keys)
             {
                 textTemp = textTemp + i + ". " + str + strError0;// "下载失败";
+                i++;
                 Debug.LogError(str + "  can not load");
             }
 
@@ -1054,6 +1057,7 @@ public class MiracleDownManager : MonoBehaviour
                 foreach (var str in m_wwwIsErrorDict.Keys)
                 {
                     textTemp = textTemp + i + ". " + str + strError0;// "下载失败";
+                    i++;
                     Debug.LogError(str + "  can not load");
                 }
 
