@@ -48,11 +48,15 @@ FrameLoop.Run(() =>
         Console.Write("----- frame " + Time.frameCount + Environment.NewLine + screen);
         shown = screen;
     }
-    if (buttons.Count > 0 && typed.TryTake(out string name) && !UpdateScene.Click(root, name))
+    if (buttons.Count == 0 || !typed.TryTake(out string name))
+    {
+        return buttons.Count > 0 && typed.IsCompleted;
+    }
+    if (!UpdateScene.Click(root, name))
     {
         Console.WriteLine("no button " + name);
     }
-    return buttons.Count > 0 && typed.IsCompleted;
+    return false;
 });
 FrameLoop.UnloadScene();
 return 0;
