@@ -216,7 +216,7 @@ namespace UnityEngine
             }
         }
 
-        public static void Frame()
+        static void Frame()
         {
             while (posted.TryDequeue(out Action action))
             {
@@ -287,8 +287,8 @@ namespace UnityEngine
 
     public enum RuntimePlatform
     {
-        IPhonePlayer = 8,
-        Android = 11,
+        IPhonePlayer,
+        Android,
     }
 
     public enum NetworkReachability
