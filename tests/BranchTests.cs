@@ -5,7 +5,7 @@ using Xunit;
 /// <summary>The branches and error paths the jobs rest on.</summary>
 public class BranchTests
 {
-    const string Storage = Launch.Storage;
+    static readonly string Storage = Launch.Storage;
 
     [Fact]
     public void ConfigFilesMissingFromTheApk_AreNumberedOnLoadLab_AndTheVersionCheckGoesOn()

@@ -6,7 +6,7 @@ using Xunit;
 /// <summary>One test for each job of shared/PROJECT.md.</summary>
 public class JobTests
 {
-    const string Storage = Launch.Storage;
+    static readonly string Storage = Launch.Storage;
 
     [Fact]
     public void Splash_FadesTheLogo_ThenShowsTheDownloadPanel()
@@ -29,7 +29,7 @@ public class JobTests
         Assert.True(launch.RunUntil(() => launch.Started));
         Assert.True(launch.Shown("DownPanle/Sprite/Slider: ") && launch.Shown("loadLab: " + launch.Text("text0")));
         Assert.Equal(File.ReadAllText(launch.Apk + "assets/android/bundledata.txt"), File.ReadAllText(Storage + "streambundledata.txt"));
-        Assert.Equal("title=MU", File.ReadAllText(Storage + "lang.txt"));
+        Assert.Equal("title=Game", File.ReadAllText(Storage + "lang.txt"));
         Assert.True(File.Exists(Storage + "config.bin") && File.Exists(Storage + "logic.bytes.a"));
         Assert.False(File.Exists(Storage + "ui.unity3d"));
         Assert.Equal("1.0.2", File.ReadAllText(Storage + "currentVersion.txt"));

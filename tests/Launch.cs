@@ -20,7 +20,7 @@ using Xunit;
 /// </summary>
 public sealed class Launch : IDisposable
 {
-    public const string Storage = "/storage/emulated/0/Android/data/com.talletec.mu/files/";
+    public static readonly string Storage = Application.persistentDataPath + "/";
     public readonly string Apk;
     public readonly string Cdn;
     public readonly string Address;
@@ -48,9 +48,9 @@ public sealed class Launch : IDisposable
         Address = "http://127.0.0.1:" + port + "/";
         Console.SetOut(TextWriter.Synchronized(printed));
         Put(Apk + "assets/android/config.bin", new string('c', 20000));
-        Put(Apk + "assets/android/lang.txt", "title=MU");
+        Put(Apk + "assets/android/lang.txt", "title=Game");
         Put(Apk + "assets/android/ui.unity3d", "ui 1");
-        Put(Apk + "assets/android/bundledata.txt", "1&config.bin&20000\n1&lang.txt&8\n1&ui.unity3d&4\n");
+        Put(Apk + "assets/android/bundledata.txt", "1&config.bin&20000\n1&lang.txt&10\n1&ui.unity3d&4\n");
         Put(Cdn + "android/version/version.txt", "android|1.0.3");
         Put(Cdn + "android/1/0/3/ui.unity3d", new string('u', 20480));
         Put(Cdn + "android/1/0/3/map.unity3d", new string('m', 20480));
