@@ -1270,6 +1270,7 @@ public class MiracleDownManager : MonoBehaviour
             if(!File.Exists(persistentBundleDataUrl))
             {
                 Debug.LogError("Second or... can't find bundledata.txt , path  = " + zipBundleDataPath + " Read BundleData.txt:" + persistentBundleDataUrl);
+                return kvDict;
             }
 
             string text = File.ReadAllText(persistentBundleDataUrl);

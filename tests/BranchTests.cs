@@ -83,6 +83,21 @@ public class BranchTests
     }
 
     [Fact]
+    public void PackageUnzippedEarlier_WithNoBundleListLeft_ThePatchStillComesDown()
+    {
+        using Launch launch = new Launch();
+        // a later launch: the package's zipFile.txt is there, zipbundledata.txt and bundledata.txt are not
+        Launch.Put(Storage + "currentVersion.txt", "1.0.2");
+        Launch.Put(Storage + "zipFile.txt", "hero.unity3d\n");
+        File.Copy(launch.Apk + "assets/android/bundledata.txt", Storage + "streambundledata.txt");
+        File.Copy(System.AppContext.BaseDirectory + "Logic.dll", Storage + "logic.bytes.a");
+        launch.Serve();
+        launch.Start();
+        Assert.True(launch.RunUntil(() => launch.Started));
+        Assert.True(File.Exists(Storage + "map.unity3d"));
+    }
+
+    [Fact]
     public void BundleDataMissing_IsTriedFourTimes_ThenShowsRetry()
     {
         using Launch launch = new Launch();
