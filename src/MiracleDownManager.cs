@@ -1838,7 +1838,7 @@ public class MiracleDownManager : MonoBehaviour
                 var addresses = Dns.GetHostAddresses(uri.Host);
                 if (!IsIpv4() && addresses.Length > 0)
                 {
-                    url = ResolveIPv4Address(addresses[0].ToString()) + uri.AbsolutePath;
+                    url = new UriBuilder(uri) { Host = ResolveIPv4Address(addresses[0].ToString()) }.Uri.AbsoluteUri;
                 }
             }
             catch (Exception e)
@@ -1986,7 +1986,7 @@ public class MiracleDownManager : MonoBehaviour
                 var addresses = Dns.GetHostAddresses(uri.Host);
                 if (!IsIpv4() && addresses.Length > 0)
                 {
-                    url = ResolveIPv4Address(addresses[0].ToString()) + uri.AbsolutePath;
+                    url = new UriBuilder(uri) { Host = ResolveIPv4Address(addresses[0].ToString()) }.Uri.AbsoluteUri;
                 }
             }
             catch (Exception e)

@@ -1,4 +1,7 @@
+using System;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -44,6 +47,26 @@ public class BranchTests
         launch.Serve();
         Assert.True(launch.RunUntil(() => launch.Started));
         Assert.True(File.Exists(Storage + "hero.unity3d"));
+    }
+
+    [Fact]
+    public void VersionCheck_OnADeviceWithoutIpv4_KeepsTheSchemeAndPortOfTheAddress()
+    {
+        using Launch launch = new Launch();
+        // the example, as a user starts it, in a network namespace whose loopback has ::1 alone
+        string folder = Directory.CreateTempSubdirectory("ipv6").FullName;
+        Directory.CreateDirectory(folder + "/stubs");
+        Directory.CreateSymbolicLink(folder + "/stubs/apk", launch.Apk);
+        File.WriteAllText(folder + "/hosts", "::1 localhost " + Dns.GetHostName() + "\n");
+        string script = "ip link set lo up && ip addr del 127.0.0.1/8 dev lo && mount --bind hosts /etc/hosts || exit 1\n"
+            + $"python3 -m http.server 8080 --bind ::1 --directory {launch.Cdn} 2>/dev/null &\n"
+            + "until python3 -c 'import socket; socket.create_connection((\"::1\", 8080))' 2>/dev/null; do sleep 0.1; done\n"
+            + $"timeout 60 dotnet {AppContext.BaseDirectory}Example.dll http://localhost:8080/ </dev/null 2>/dev/null\nkill $!\n";
+        ProcessStartInfo start = new ProcessStartInfo("unshare", new[] { "-n", "-m", "sh", "-c", script });
+        start.WorkingDirectory = folder;
+        start.RedirectStandardOutput = true;
+        using Process run = Process.Start(start);
+        Assert.Contains("GameMain: the game has started", run.StandardOutput.ReadToEnd());
     }
 
     [Fact]
