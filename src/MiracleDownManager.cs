@@ -1548,7 +1548,6 @@ public class MiracleDownManager : MonoBehaviour
         bool bTimeOut = false;
         float timeNow = 0;
         float progress = 0;
-        cdnbundles.Add(www);
         int i = 0;
         int max = connectPathList.Count;
         for (; i < max; i++)
@@ -1559,6 +1558,7 @@ public class MiracleDownManager : MonoBehaviour
             if (www == null)
             {
                 www = new WWW(url);
+                cdnbundles.Add(www);
             }
             else
             {
@@ -2123,7 +2123,7 @@ public class MiracleDownManager : MonoBehaviour
             int remoteBundleversion0 = int.Parse(remoteBundleversion[0]);
             int remoteBundleversion1 = int.Parse(remoteBundleversion[1]);
             int remoteBundleversion2 = int.Parse(remoteBundleversion[2]);
-            if (currentBundleversion0 * 1000 + currentBundleversion1 + currentBundleversion2 > remoteBundleversion0 * 1000 + remoteBundleversion1 + remoteBundleversion2)
+            if (currentBundleversion0 * 1000000 + currentBundleversion1 * 1000 + currentBundleversion2 > remoteBundleversion0 * 1000000 + remoteBundleversion1 * 1000 + remoteBundleversion2)
             {
                 isLower = true;
                 PlayerPrefs.SetInt("IOSAuditVersion", 1);
