@@ -45,7 +45,7 @@ public class MiracleDownManager : MonoBehaviour
 
     private UILabel m_beforedownLab;
 
-    private UILabel m_dowingLab;
+    private UILabel m_downingLab;
 
     private GameObject m_ErrorTips;
     private GameObject m_ErrorTipsOkBtn;
@@ -62,8 +62,8 @@ public class MiracleDownManager : MonoBehaviour
 
     private UnZipStep step = UnZipStep.None;
 
-    private UIPanel downTrans;
-    private UIPanel shireTrans;
+    private UIPanel downPanel;
+    private UIPanel shirePanel;
 
     private GameObject garreDexObj;
     private int tryDownCount;
@@ -104,14 +104,14 @@ public class MiracleDownManager : MonoBehaviour
         m_Btn = thisTrans.FindChild("DownPanle/UIDownTips/Btn").gameObject;
 
         m_beforedownLab = thisTrans.FindChild("DownPanle/UIDownTips/Label_Info01").GetComponent<UILabel>();
-        m_dowingLab = thisTrans.FindChild("DownPanle/UIDownTips/Label_Info02").GetComponent<UILabel>();
+        m_downingLab = thisTrans.FindChild("DownPanle/UIDownTips/Label_Info02").GetComponent<UILabel>();
 
-        downTrans = thisTrans.Find("DownPanle").GetComponent<UIPanel>();
-        downTrans.alpha = 0;
-        shireTrans = thisTrans.Find("ShirePanle").GetComponent<UIPanel>();
-        shireTrans.alpha = 1;
+        downPanel = thisTrans.Find("DownPanle").GetComponent<UIPanel>();
+        downPanel.alpha = 0;
+        shirePanel = thisTrans.Find("ShirePanle").GetComponent<UIPanel>();
+        shirePanel.alpha = 1;
 
-        garreDexObj = shireTrans.transform.Find("GarreDexObj").gameObject;
+        garreDexObj = shirePanel.transform.Find("GarreDexObj").gameObject;
 
         m_ErrorTips = thisTrans.FindChild("DownPanle/ErrorDownTips").gameObject;
         m_ErrorTipsOkBtn = thisTrans.FindChild("DownPanle/ErrorDownTips/Grid/Btn").gameObject;
@@ -148,7 +148,7 @@ public class MiracleDownManager : MonoBehaviour
     private List<string> RemotePathList = new List<string>();
 
     string streamBundleDataUrl = string.Empty;
-    string persistentBundleDataUrl = string.Empty;
+    string persistentBundleDataPath = string.Empty;
     string zipBundleDataUrl = string.Empty;
     private List<string> urlPath = new List<string>();
     string zipFileUrl = string.Empty;
@@ -170,7 +170,7 @@ public class MiracleDownManager : MonoBehaviour
         hadDownPath = savepath + "/hadDownFile.txt";
         streamBundleDataInpersistent = savepath + "/streambundledata.txt";
         streamBundleDataUrl = StreamPath + "bundledata.txt";
-        persistentBundleDataUrl = savepath + "/bundledata.txt";
+        persistentBundleDataPath = savepath + "/bundledata.txt";
         splitBundleDataPath = savepath + "/splitbundledata.txt";
 		versionPath = savepath + "/currentVersion.txt";
         zipFilePath = savepath + "/zipFile.txt";
@@ -247,7 +247,7 @@ public class MiracleDownManager : MonoBehaviour
         InitFail = 2,
     }
     private string serverNewVersion = string.Empty;
-    private bool isShowCdnDetial = true;
+    private bool isShowCdnDetail = true;
 
     void Start()
     {
@@ -262,8 +262,8 @@ public class MiracleDownManager : MonoBehaviour
 
     void StopShireStartDown()
     {
-        shireTrans.alpha = 0;
-        downTrans.alpha = 1;
+        shirePanel.alpha = 0;
+        downPanel.alpha = 1;
         StartDown();
     }
 
@@ -292,7 +292,7 @@ public class MiracleDownManager : MonoBehaviour
     /// <param name="go"></param>
     void ClickRetryGame(GameObject go)
     {
-        DownServerVision();
+        DownServerVersion();
     }
 
     void ShowErrorTips(bool showRetryBtn,string errorText)
@@ -329,10 +329,10 @@ public class MiracleDownManager : MonoBehaviour
         RemotePathList.Add(RemotePath);
         RemotePathList.Add(RemotePathTwo);
         RemotePathList.Add(RemotePathThree);
-        StartCoroutine(DownServerVisionCoroutine());
+        StartCoroutine(DownServerVersionCoroutine());
     }
 
-    IEnumerator DownServerVisionCoroutine()
+    IEnumerator DownServerVersionCoroutine()
     {
         if (DetectIsNewStreamData() || !File.Exists(streamBundleDataInpersistent))
         {
@@ -355,9 +355,9 @@ public class MiracleDownManager : MonoBehaviour
                 File.Delete(streamBundleDataInpersistent);
             }
             
-            if (File.Exists(persistentBundleDataUrl)&&!File.Exists(zipFilePath))
+            if (File.Exists(persistentBundleDataPath)&&!File.Exists(zipFilePath))
             {
-                File.Delete(persistentBundleDataUrl);
+                File.Delete(persistentBundleDataPath);
             }
             if (File.Exists(hadDownPath))
             {
@@ -423,9 +423,9 @@ public class MiracleDownManager : MonoBehaviour
             }
             
             //copy bundledata.txt -> zipbundledata.txt
-            if (File.Exists(persistentBundleDataUrl))
+            if (File.Exists(persistentBundleDataPath))
             {
-                File.Copy(persistentBundleDataUrl, zipBundleDataPath);
+                File.Copy(persistentBundleDataPath, zipBundleDataPath);
                 Debug.LogError("copy bundledata.txt -> zipbundledata.txt");
             }
 
@@ -520,7 +520,7 @@ public class MiracleDownManager : MonoBehaviour
         }
         
          yield return new WaitForSeconds(1.0f);
-        DownServerVision();
+        DownServerVersion();
     }
 
 
@@ -547,7 +547,7 @@ public class MiracleDownManager : MonoBehaviour
                     if (File.Exists(zipurlPath) && !File.Exists(zipFilePath) && !isDownZipBundleData)
                     {
                         Debug.Log("SDK Init OK,Start DownLoad ZipPackage");
-                        StartCoroutine(DownServerVisionCoroutine());
+                        StartCoroutine(DownServerVersionCoroutine());
                     }
                 }
                 break;
@@ -692,7 +692,7 @@ public class MiracleDownManager : MonoBehaviour
         }
     }
 
-    private void DownServerVision()
+    private void DownServerVersion()
     {
         StopAllCoroutines();
         Clear();
@@ -913,7 +913,7 @@ public class MiracleDownManager : MonoBehaviour
             {
                 currentSize = allsize;
             }
-            m_dowingLab.text = string.Format(text4, currentSize, allsize);
+            m_downingLab.text = string.Format(text4, currentSize, allsize);
             m_Slider.value = currentSize / allsize;
             if (m_Slider.value >= 1)
             {
@@ -968,7 +968,7 @@ public class MiracleDownManager : MonoBehaviour
         m_wwwIsErrorDict.Clear();
         
         yield return StartCoroutine(
-            Down2Persisten(streamBundleDataUrl, streamBundleDataInpersistent)
+            Down2Persistent(streamBundleDataUrl, streamBundleDataInpersistent)
         );
 
         if (noNeedCopyConfig)
@@ -1026,7 +1026,7 @@ public class MiracleDownManager : MonoBehaviour
                         string urlTemp = string.Empty;
                         urlTemp = StreamPath + fileName;
                         urlDict[fileName] = 1;
-                        StartCoroutine(this.Down2Persisten(urlTemp, savepath + "/" + fileName, streamBundleData[fileName], fileName, urlDict));
+                        StartCoroutine(this.Down2Persistent(urlTemp, savepath + "/" + fileName, streamBundleData[fileName], fileName, urlDict));
                     }
                     else
                     {
@@ -1093,9 +1093,9 @@ public class MiracleDownManager : MonoBehaviour
             Debug.LogError("can not find " + streamBundleDataInpersistent + " please check it ！");
 		}
 		
-		if (File.Exists(persistentBundleDataUrl))          
+		if (File.Exists(persistentBundleDataPath))          
 		{
-            presistenData = ReadBundleData(persistentBundleDataUrl);
+            presistenData = ReadBundleData(persistentBundleDataPath);
         }
         else
         {
@@ -1152,16 +1152,16 @@ public class MiracleDownManager : MonoBehaviour
             {
                 zipBundleDict = this.ParseZipBundleData();
             }
-            using (var iser = serverBundleData.GetEnumerator())
+            using (var iter = serverBundleData.GetEnumerator())
             {
-                while (iser.MoveNext())
+                while (iter.MoveNext())
                 {
-                    var kv = iser.Current;
-                    BundleDataInfo presisInfo = new BundleDataInfo();
+                    var kv = iter.Current;
+                    BundleDataInfo persistentInfo = new BundleDataInfo();
                     BundleDataInfo streamInfo = new BundleDataInfo();
                     BundleDataInfo hadDownInfo = new BundleDataInfo();
                     BundleDataInfo zipInfo = new BundleDataInfo();
-                    presistenData.TryGetValue(kv.Key, out presisInfo);
+                    presistenData.TryGetValue(kv.Key, out persistentInfo);
                     streamBundleData.TryGetValue(kv.Key, out streamInfo);
                     hadDownBundleDict.TryGetValue(kv.Key, out hadDownInfo);
                     zipBundleDict.TryGetValue(kv.Key, out zipInfo);
@@ -1190,8 +1190,8 @@ public class MiracleDownManager : MonoBehaviour
                         sbPersistentBundle.Append(kv.Value.bundleName);
                         sbPersistentBundle.Append("&");
                         sbPersistentBundle.AppendLine(kv.Value.bundleSize.ToString());
-                        // presis<stream<server
-                        if (presisInfo.bundleVersion != kv.Value.bundleVersion)
+                        // persistent<stream<server
+                        if (persistentInfo.bundleVersion != kv.Value.bundleVersion)
                         {
                             if (hadDownInfo.bundleVersion != kv.Value.bundleVersion)
                             {
@@ -1267,13 +1267,13 @@ public class MiracleDownManager : MonoBehaviour
         }
         else
         {
-            if(!File.Exists(persistentBundleDataUrl))
+            if(!File.Exists(persistentBundleDataPath))
             {
-                Debug.LogError("Second or... can't find bundledata.txt , path  = " + zipBundleDataPath + " Read BundleData.txt:" + persistentBundleDataUrl);
+                Debug.LogError("Second or... can't find bundledata.txt , path  = " + zipBundleDataPath + " Read BundleData.txt:" + persistentBundleDataPath);
                 return kvDict;
             }
 
-            string text = File.ReadAllText(persistentBundleDataUrl);
+            string text = File.ReadAllText(persistentBundleDataPath);
             string[] files = text.Split(splitletters);
             for (int i = 0; i < files.Length; i++)
             {
@@ -1358,7 +1358,7 @@ public class MiracleDownManager : MonoBehaviour
                         urlTemp = dirRootPath[0] + "/" + dirRootPath[1] + "/" + needUpdateBundleInfoDict[fileName].bundleVersion + "/" + fileName;
                         urlTemp = urlTemp.Replace(" ", string.Empty);
                         needUpdateDict[fileName] = 1;
-                        StartCoroutine(this.DownServer2Persisten(RemotePathList, urlTemp, savepath + "/" + fileName, needUpdateBundleInfoDict[fileName], fileName, needUpdateDict));
+                        StartCoroutine(this.DownServer2Persistent(RemotePathList, urlTemp, savepath + "/" + fileName, needUpdateBundleInfoDict[fileName], fileName, needUpdateDict));
                     }
                     else
                     {
@@ -1418,7 +1418,7 @@ public class MiracleDownManager : MonoBehaviour
 
     }
 
-    IEnumerator Down2Persisten(string url, string targetFilePath, BundleDataInfo? bunldleInfo = null, string fileName = null, Dictionary<string, int> needLoadDict = null)
+    IEnumerator Down2Persistent(string url, string targetFilePath, BundleDataInfo? bundleInfo = null, string fileName = null, Dictionary<string, int> needLoadDict = null)
     {
         coroutineCount++;
         WWW www = new WWW(url);
@@ -1432,9 +1432,9 @@ public class MiracleDownManager : MonoBehaviour
                 Directory.CreateDirectory(directoryPath);
             }
             File.WriteAllBytes(targetFilePath, www.bytes);
-            if (bunldleInfo != null)
+            if (bundleInfo != null)
             {
-                BundleDataInfo info = bunldleInfo.Value;
+                BundleDataInfo info = bundleInfo.Value;
                 sbHadUpdateBundle.Append(info.bundleVersion);
                 sbHadUpdateBundle.Append("&");
                 sbHadUpdateBundle.Append(info.bundleName);
@@ -1537,7 +1537,7 @@ public class MiracleDownManager : MonoBehaviour
         return bundleDatas;
     }
 
-    IEnumerator DownServer2Persisten(List<string> connectPathList, string urlWithOutConnectPath, string targetFilePath, BundleDataInfo? bunldleInfo, string fileName, Dictionary<string, int> needLoadDict)
+    IEnumerator DownServer2Persistent(List<string> connectPathList, string urlWithOutConnectPath, string targetFilePath, BundleDataInfo? bundleInfo, string fileName, Dictionary<string, int> needLoadDict)
     {
         coroutineCount++;
         WWW www = null;
@@ -1629,9 +1629,9 @@ public class MiracleDownManager : MonoBehaviour
                 Directory.CreateDirectory(directoryPath);
             }
             File.WriteAllBytes(targetFilePath, wwwbytes);
-            if (bunldleInfo != null)
+            if (bundleInfo != null)
             {
-                BundleDataInfo info = bunldleInfo.Value;
+                BundleDataInfo info = bundleInfo.Value;
                 sbHadUpdateBundle.AppendLine(info.bundleVersion + "&" + info.bundleName + "&" + info.bundleSize);
                 if (sbHadUpdateBundle.Length > 0)
                 {
@@ -1713,10 +1713,10 @@ public class MiracleDownManager : MonoBehaviour
         string current = GetLocalVersion();
         string[] versions = current.Split(new char[] { '.' });
 
-        string[] initverion = initversion.Split(new char[] { '.' });
-        if (versions == null || versions.Length < 3 || long.Parse(versions[0]) < long.Parse(initverion[0]) || long.Parse(versions[1]) < long.Parse(initverion[1]))
+        string[] initversions = initversion.Split(new char[] { '.' });
+        if (versions == null || versions.Length < 3 || long.Parse(versions[0]) < long.Parse(initversions[0]) || long.Parse(versions[1]) < long.Parse(initversions[1]))
         {
-            versions = initverion;
+            versions = initversions;
 		}
 
         string[] serverversions = serverNewVersion.Split(new char[] { '.' });
@@ -1770,8 +1770,8 @@ public class MiracleDownManager : MonoBehaviour
         {
             return true;
         }
-        string[] initverion = initversion.Split(new char[] { '.' });
-        if (long.Parse(initverion[0]) > long.Parse(versions[0]) || long.Parse(initverion[1]) > long.Parse(versions[1]) || long.Parse(initverion[2]) > long.Parse(versions[2]))
+        string[] initversions = initversion.Split(new char[] { '.' });
+        if (long.Parse(initversions[0]) > long.Parse(versions[0]) || long.Parse(initversions[1]) > long.Parse(versions[1]) || long.Parse(initversions[2]) > long.Parse(versions[2]))
         {
             return true;
         }
@@ -2075,7 +2075,7 @@ public class MiracleDownManager : MonoBehaviour
         }
         else
         {
-            if (IsRemoteBundleVersionLwerLocalBundleVersion(www.text))
+            if (IsRemoteBundleVersionLowerLocalBundleVersion(www.text))
             {
                 isIOSForCheckVersion = true;
                 if (callback != null)
@@ -2099,7 +2099,7 @@ public class MiracleDownManager : MonoBehaviour
         www = null;
     }
 
-    bool IsRemoteBundleVersionLwerLocalBundleVersion(string remoteBundleVersion)
+    bool IsRemoteBundleVersionLowerLocalBundleVersion(string remoteBundleVersion)
     {
         bool isLower = false;
         if (PlayerPrefs.HasKey("IOSAuditVersion"))
@@ -2157,9 +2157,9 @@ public class MiracleDownManager : MonoBehaviour
         {
             m_beforedownLab.gameObject.SetActive(false);
         }
-        if (!m_dowingLab.gameObject.activeSelf)
+        if (!m_downingLab.gameObject.activeSelf)
         {
-            m_dowingLab.gameObject.SetActive(true);
+            m_downingLab.gameObject.SetActive(true);
         }
 
 
@@ -2179,7 +2179,7 @@ public class MiracleDownManager : MonoBehaviour
             }
             allsize = Mathf.Floor(allsize / 1024 * 0.1f) * 0.01f;
         }
-        m_dowingLab.text = string.Format(text4, 0, allsize);
+        m_downingLab.text = string.Format(text4, 0, allsize);
         this.Unity2Java_SDKBreakPoint((int)GamePoint_SdkCall.Game_Start_Update);
 
         StartCoroutine(this.DownResource());
@@ -2197,9 +2197,9 @@ public class MiracleDownManager : MonoBehaviour
             m_beforedownLab.gameObject.SetActive(true);
         }
 
-        if (m_dowingLab.gameObject.activeSelf)
+        if (m_downingLab.gameObject.activeSelf)
         {
-            m_dowingLab.gameObject.SetActive(false);
+            m_downingLab.gameObject.SetActive(false);
         }
 
         if (!m_Btn.gameObject.activeSelf)
@@ -2227,7 +2227,7 @@ public class MiracleDownManager : MonoBehaviour
             m_beforedownLab.text = showText;
         }
 
-        isShowCdnDetial = true;
+        isShowCdnDetail = true;
     }
 
     void ShowReTryDown()
@@ -2242,9 +2242,9 @@ public class MiracleDownManager : MonoBehaviour
             m_beforedownLab.gameObject.SetActive(false);
         }
 
-        if (!m_dowingLab.gameObject.activeSelf)
+        if (!m_downingLab.gameObject.activeSelf)
         {
-            m_dowingLab.gameObject.SetActive(true);
+            m_downingLab.gameObject.SetActive(true);
         }
 
         if (!m_Btn.gameObject.activeSelf)
@@ -2254,7 +2254,7 @@ public class MiracleDownManager : MonoBehaviour
         
         if (tryDownCount < 3)
         {
-            m_dowingLab.text = wwwErrorTipStr;
+            m_downingLab.text = wwwErrorTipStr;
         }
         else
         {
@@ -2274,10 +2274,10 @@ public class MiracleDownManager : MonoBehaviour
                 }
             }
 
-            m_dowingLab.text = textTemp;
+            m_downingLab.text = textTemp;
         }
 
-        isShowCdnDetial = false;
+        isShowCdnDetail = false;
         tryDownCount++;
     }
 
