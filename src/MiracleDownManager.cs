@@ -449,8 +449,7 @@ public class MiracleDownManager : MonoBehaviour
                 {
                     try
                     {
-                        var sss = savepath + "/" + zipfileName;
-                        Directory.Delete(sss, true);
+                        Directory.Delete(savepath + "/" + zipfileName, true);
                     }
                     catch (Exception e)
                     {
@@ -463,7 +462,7 @@ public class MiracleDownManager : MonoBehaviour
                     File.Delete(zipurlPath);
                 }
                 isDownZipBundleData = false;
-                System.GC.Collect();
+                GC.Collect();
             }
         };
 
@@ -565,8 +564,7 @@ public class MiracleDownManager : MonoBehaviour
     public IEnumerator CopyStreamingAssets2PersistentPath(string fileName)
     {
         Debug.Log(string.Format("大版本更新需复制{0}到persistent目录下", fileName));
-        string targetPath = string.Empty;
-        targetPath = savepath + "/" + fileName;
+        string targetPath = savepath + "/" + fileName;
         string url = StreamPath + fileName;
         WWW www = new WWW(url);
         yield return www;
@@ -637,10 +635,9 @@ public class MiracleDownManager : MonoBehaviour
     public string[] ParseZipUrl()
     {
         string[] content = new string[2];
-        string text = string.Empty;
         if (File.Exists(zipurlPath))
         {
-            text = File.ReadAllText(zipurlPath);
+            string text = File.ReadAllText(zipurlPath);
             string[] files = text.Split(splitletters);
             foreach (string line in files)
             {
@@ -1023,8 +1020,7 @@ public class MiracleDownManager : MonoBehaviour
                     string fileName = GetNeedDownBundleName(urlDict, m_wwwIsErrorDict);
                     if (!string.IsNullOrEmpty(fileName))
                     {
-                        string urlTemp = string.Empty;
-                        urlTemp = StreamPath + fileName;
+                        string urlTemp = StreamPath + fileName;
                         urlDict[fileName] = 1;
                         StartCoroutine(this.Down2Persistent(urlTemp, savepath + "/" + fileName, streamBundleData[fileName], fileName, urlDict));
                     }
@@ -1104,10 +1100,8 @@ public class MiracleDownManager : MonoBehaviour
 		
 		m_Label.text = text8;   //"列表更新中..."
 
-		string dirRootPath = null;
-		dirRootPath = serverNewVersion.Replace(".","/");
-		string urlServer = null;
-		urlServer = dirRootPath+ "/bundledata.a";
+		string dirRootPath = serverNewVersion.Replace(".","/");
+		string urlServer = dirRootPath+ "/bundledata.a";
 		
         Debug.LogError("start download cdn bundledata.a,calculate call size and down bundlefile");
         yield return StartCoroutine(this.OnDownServerBundleListData(RemotePathList, urlServer, serverBundleData));
@@ -1256,8 +1250,7 @@ public class MiracleDownManager : MonoBehaviour
                 string[] kv = files[i].Split(new char[] { '&' });
                 if (kv != null)
                 {
-                    BundleDataInfo _bundleDataInfo;
-                    _bundleDataInfo = new BundleDataInfo();
+                    BundleDataInfo _bundleDataInfo = new BundleDataInfo();
                     _bundleDataInfo.bundleName = kv[1];
                     _bundleDataInfo.bundleVersion = long.Parse(kv[0]);
                     _bundleDataInfo.bundleSize = long.Parse(kv[2]);
@@ -1284,8 +1277,7 @@ public class MiracleDownManager : MonoBehaviour
                 string[] kv = files[i].Split(new char[] { '&' });
                 if (kv != null)
                 {
-                    BundleDataInfo _bundleDataInfo;
-                    _bundleDataInfo = new BundleDataInfo();
+                    BundleDataInfo _bundleDataInfo = new BundleDataInfo();
                     _bundleDataInfo.bundleName = kv[1];
                     _bundleDataInfo.bundleVersion = long.Parse(kv[0]);
                     _bundleDataInfo.bundleSize = long.Parse(kv[2]);
@@ -1348,14 +1340,11 @@ public class MiracleDownManager : MonoBehaviour
             {
                 if (coroutineCount < 3)
                 {
-                    string fileName = string.Empty;
-                    fileName = GetNeedDownBundleName(needUpdateDict, m_wwwIsErrorDict);
+                    string fileName = GetNeedDownBundleName(needUpdateDict, m_wwwIsErrorDict);
                     if (!string.IsNullOrEmpty(fileName))
                     {
-                        string urlTemp = string.Empty;
-                        string[] dirRootPath = null;
-                        dirRootPath = serverNewVersion.Split(new char[] { '.' });
-                        urlTemp = dirRootPath[0] + "/" + dirRootPath[1] + "/" + needUpdateBundleInfoDict[fileName].bundleVersion + "/" + fileName;
+                        string[] dirRootPath = serverNewVersion.Split(new char[] { '.' });
+                        string urlTemp = dirRootPath[0] + "/" + dirRootPath[1] + "/" + needUpdateBundleInfoDict[fileName].bundleVersion + "/" + fileName;
                         urlTemp = urlTemp.Replace(" ", string.Empty);
                         needUpdateDict[fileName] = 1;
                         StartCoroutine(this.DownServer2Persistent(RemotePathList, urlTemp, savepath + "/" + fileName, needUpdateBundleInfoDict[fileName], fileName, needUpdateDict));
@@ -1400,7 +1389,7 @@ public class MiracleDownManager : MonoBehaviour
                 }
                 if (sbPersistentBundle.Length > 0)
                 {
-                    File.WriteAllText(savepath + "/bundledata.txt", sbPersistentBundle.ToString());
+                    File.WriteAllText(persistentBundleDataPath, sbPersistentBundle.ToString());
                 }
                 this.SaveNewVersion();
                 this.Unity2Java_SDKBreakPoint((int)GamePoint_SdkCall.Game_End_Update);
@@ -1524,8 +1513,7 @@ public class MiracleDownManager : MonoBehaviour
                 string[] kv = files[i].Split(new char[] { '&' });
                 if (kv != null && kv.Length > 2)
                 {
-                    BundleDataInfo _bundleDataInfo;
-                    _bundleDataInfo = new BundleDataInfo();
+                    BundleDataInfo _bundleDataInfo = new BundleDataInfo();
                     _bundleDataInfo.bundleName = kv[1];
                     _bundleDataInfo.bundleVersion = long.Parse(kv[0]);
                     _bundleDataInfo.bundleSize = long.Parse(kv[2]);
@@ -1548,9 +1536,7 @@ public class MiracleDownManager : MonoBehaviour
         bool bTimeOut = false;
         float timeNow = 0;
         float progress = 0;
-        int i = 0;
-        int max = connectPathList.Count;
-        for (; i < max; i++)
+        for (int i = 0; i < connectPathList.Count; i++)
         {
             bTimeOut = false;
             timeNow = Time.realtimeSinceStartup;
@@ -1810,8 +1796,7 @@ public class MiracleDownManager : MonoBehaviour
         randomIdentifier += UnityEngine.Random.Range(1000000, 8000000).ToString();
         randomIdentifier += UnityEngine.Random.Range(1000000, 8000000).ToString();
 
-        var antiCacheUrl = url + "?p=" + randomIdentifier;
-        return antiCacheUrl;
+        return url + "?p=" + randomIdentifier;
     }
 
     IEnumerator DownUrl(List<string> urlList)
@@ -1826,9 +1811,7 @@ public class MiracleDownManager : MonoBehaviour
         bool bTimeOut = false;
         float timeNow = 0;
 
-        int i = 0;
-        int max = urlList.Count;
-        for (; i < max; i++)
+        for (int i = 0; i < urlList.Count; i++)
         {
             url = urlList[i];
 
@@ -1941,8 +1924,7 @@ public class MiracleDownManager : MonoBehaviour
             string[] lines = text.Split(new char[] { '|' });
             if (lines.Length > 1)
             {
-                serverNewVersion = lines[1];
-                serverNewVersion = serverNewVersion.Trim();
+                serverNewVersion = lines[1].Trim();
                 Debug.Log(serverNewVersion + "***");
             }
             else
@@ -1975,9 +1957,7 @@ public class MiracleDownManager : MonoBehaviour
         bool bTimeOut = false;
         float timeNow = 0;
 
-        int i = 0;
-        int max = urlList.Count;
-        for (; i < max; i++)
+        for (int i = 0; i < urlList.Count; i++)
         {
             url = urlList[i];
             Uri uri = new Uri(url);
@@ -2223,8 +2203,7 @@ public class MiracleDownManager : MonoBehaviour
                 }
             }
             allsize = Mathf.Floor(allsize / 1024 * 0.1f) * 0.01f;
-            string showText = string.Format(text6,allsize);
-            m_beforedownLab.text = showText;
+            m_beforedownLab.text = string.Format(text6,allsize);
         }
 
         isShowCdnDetail = true;
@@ -2291,9 +2270,7 @@ public class MiracleDownManager : MonoBehaviour
         string url = string.Empty;
         float timeNow = 0;
         float progress = 0;
-        int i = 0;
-        int max = connectPathList.Count;
-        for (; i < max; i++)
+        for (int i = 0; i < connectPathList.Count; i++)
         {
             bTimeOut = false;
             timeNow = Time.realtimeSinceStartup;
@@ -2360,15 +2337,14 @@ public class MiracleDownManager : MonoBehaviour
         else if (!string.IsNullOrEmpty(wwwText))
         {
 
-            string text = wwwText;
-            string[] files = text.Split(splitletters);
-            for (int i1 = 0; i1 < files.Length; i1++)
+            string[] files = wwwText.Split(splitletters);
+            for (int i = 0; i < files.Length; i++)
             {
-                if (string.IsNullOrEmpty(files[i1]))
+                if (string.IsNullOrEmpty(files[i]))
                 {
                     continue;
                 }
-                string[] kv = files[i1].Split(new char[] { '&' });
+                string[] kv = files[i].Split(new char[] { '&' });
                 if (kv != null)
                 {
                     BundleDataInfo info = new BundleDataInfo() { bundleName = kv[1], bundleVersion = long.Parse(kv[0]), bundleSize = long.Parse(kv[2]) };
@@ -2389,10 +2365,9 @@ public class MiracleDownManager : MonoBehaviour
     /// </summary>
     private void SaveNewVersion()
     {
-        string newVersion = serverNewVersion;
         if (DetectNewVersion() == 1)
         {
-            SaveNewVersionToLocal(newVersion);
+            SaveNewVersionToLocal(serverNewVersion);
         }
     }
 
