@@ -123,7 +123,7 @@ public class MiracleDownManager : MonoBehaviour
         m_DownNewVersionTipOKBtn = thisTrans.FindChild("DownPanle/AppleDownTips/Grid/RetryBtn").gameObject;
         m_DownNewVersionTipCancelBtn = thisTrans.FindChild("DownPanle/AppleDownTips/Grid/Btn").gameObject;
 
-        m_SliderParent.gameObject.SetActive(false);
+        m_SliderParent.SetActive(false);
         m_Slider.gameObject.SetActive(false);
     }
 
@@ -2129,9 +2129,9 @@ public class MiracleDownManager : MonoBehaviour
         {
             m_DownTips.SetActive(true);
         }
-        if (m_Btn.gameObject.activeSelf)
+        if (m_Btn.activeSelf)
         {
-            m_Btn.gameObject.SetActive(false);
+            m_Btn.SetActive(false);
         }
         if (m_beforedownLab.gameObject.activeSelf)
         {
@@ -2182,9 +2182,9 @@ public class MiracleDownManager : MonoBehaviour
             m_downingLab.gameObject.SetActive(false);
         }
 
-        if (!m_Btn.gameObject.activeSelf)
+        if (!m_Btn.activeSelf)
         {
-            m_Btn.gameObject.SetActive(true);
+            m_Btn.SetActive(true);
         }
   
         
@@ -2226,9 +2226,9 @@ public class MiracleDownManager : MonoBehaviour
             m_downingLab.gameObject.SetActive(true);
         }
 
-        if (!m_Btn.gameObject.activeSelf)
+        if (!m_Btn.activeSelf)
         {
-            m_Btn.gameObject.SetActive(true);
+            m_Btn.SetActive(true);
         }
         
         if (tryDownCount < 3)

@@ -61,7 +61,6 @@ namespace UnityEngine
         public string tag = "Untagged";
         public Transform transform { get; }
         public bool activeSelf { get; private set; } = true;
-        public GameObject gameObject => this;
 
         public GameObject(string name)
         {
