@@ -367,7 +367,7 @@ public class MiracleDownManager : MonoBehaviour
             yield return StartCoroutine(this.DownConfigTable());
         }
 
-        Action<HashSet<string>> act = (hashSet) =>
+        Action<HashSet<string>> onUnZipFinish = (hashSet) =>
         {
             isZipBundleReleaseOK = true;
             //write zipfile.txt
@@ -493,7 +493,7 @@ public class MiracleDownManager : MonoBehaviour
                     }
                     if (_memorySize > 1024)
                     {
-                        this.DownLoadZipFile(act);
+                        this.DownLoadZipFile(onUnZipFinish);
                         if (myHttpDownLoader != null)
                         {
                             while (!isZipBundleReleaseOK)
